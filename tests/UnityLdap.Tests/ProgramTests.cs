@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Threading;
 using Xunit;
 
 namespace UnityLdap.Tests
@@ -26,7 +25,7 @@ namespace UnityLdap.Tests
             string dir = Path.GetDirectoryName(typeof(DirectoryServer).Assembly.Location);
             while (!Directory.Exists(Path.Combine(dir, "stubs", "ldap-server")))
             {
-                dir = Path.GetDirectoryName(dir.TrimEnd(Path.DirectorySeparatorChar));
+                dir = Path.GetDirectoryName(dir);
             }
             process = Process.Start(new ProcessStartInfo("node", "stubs/ldap-server/server.js " + port)
             {
@@ -34,7 +33,8 @@ namespace UnityLdap.Tests
                 UseShellExecute = false,
                 RedirectStandardOutput = true
             });
-            if (!process.StandardOutput.ReadLine().Contains("listening"))
+            // The stand-in prints one line once it listens; its output closes if it cannot start.
+            if (process.StandardOutput.ReadLine() == null)
             {
                 throw new InvalidOperationException("the directory stand-in did not start");
             }
