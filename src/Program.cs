@@ -123,8 +123,8 @@ namespace UnityLdap
         {
             try
             {
-                // Same steps as the LDAP variant; only the scheme in the path differs.
-                using (DirectoryEntry root = new DirectoryEntry("LDAPS://" + ldapserver + "/" + ldapbasedn, userName, password, AuthenticationTypes.Secure))
+                // Same steps as the LDAP variant; only the SSL flag differs (LDAPS is not an ADsPath scheme).
+                using (DirectoryEntry root = new DirectoryEntry("LDAP://" + ldapserver + "/" + ldapbasedn, userName, password, AuthenticationTypes.Secure | AuthenticationTypes.SecureSocketsLayer))
                 using (DirectorySearcher searcher = new DirectorySearcher(root))
                 {
                     searcher.SearchScope = SearchScope.Subtree;
@@ -212,8 +212,8 @@ namespace UnityLdap
 
             try
             {
-                // Same two-step flow as the LDAP variant, with the LDAPS scheme in both paths.
-                using (DirectoryEntry root = new DirectoryEntry("LDAPS://" + ldapserver + "/" + ldapbasedn, serviceUser, servicePassword, AuthenticationTypes.Secure))
+                // Same two-step flow as the LDAP variant, with the SSL flag on both binds.
+                using (DirectoryEntry root = new DirectoryEntry("LDAP://" + ldapserver + "/" + ldapbasedn, serviceUser, servicePassword, AuthenticationTypes.Secure | AuthenticationTypes.SecureSocketsLayer))
                 using (DirectorySearcher searcher = new DirectorySearcher(root))
                 {
                     searcher.SearchScope = SearchScope.Subtree;
@@ -241,7 +241,7 @@ namespace UnityLdap
             // Step 2: Bind with the user's name and user-provided password
             try
             {
-                using (DirectoryEntry userEntry = new DirectoryEntry("LDAPS://" + ldapserver, userName, userPassword, AuthenticationTypes.Secure))
+                using (DirectoryEntry userEntry = new DirectoryEntry("LDAP://" + ldapserver, userName, userPassword, AuthenticationTypes.Secure | AuthenticationTypes.SecureSocketsLayer))
                 {
                     // This will throw an exception if the password is incorrect
                     var test = userEntry.NativeObject;
@@ -268,6 +268,12 @@ namespace UnityLdap
             try
             {
              
+                // Empty credentials would bind as the running process, not as the user.
+                if (string.IsNullOrEmpty(usr) || string.IsNullOrEmpty(pwd))
+                {
+                    Console.WriteLine("Invalid Credentials!!");
+                    return false;
+                }
                 // The configured value is used verbatim as the ADsPath, scheme included.
                 entry = new DirectoryEntry(ldapServer, usr, pwd);
                 DirectorySearcher deSearch = new DirectorySearcher(entry);
@@ -290,7 +296,7 @@ namespace UnityLdap
             catch (Exception ex)
             {
                 // Failed to authenticate. Most likely it is caused by unknown user id or bad strong password.
-                Console.WriteLine(ex.ToString(), "Error while authenticating user. ");
+                Console.WriteLine("Error while authenticating user. " + ex.ToString());
                 authentic = false;
             }
             finally
