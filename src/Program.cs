@@ -9,12 +9,12 @@ namespace UnityLdap
         static void Main(string[] args)
         {
             // Read LDAP config from app.config
-            string ldapServer = ConfigurationManager.AppSettings["DirectoryPath"];
+            string ldapBaseDn = ConfigurationManager.AppSettings["DirectoryPath"];
             string domCtrlr = ConfigurationManager.AppSettings["DirectoryDomain"];
             string authMode = ConfigurationManager.AppSettings["AuthMode"];
             // The LDAPServer setting is used as a full path by mode 5 and must carry its own
             // scheme prefix.
-            string ldapbaseDn = ConfigurationManager.AppSettings["LDAPServer"];
+            string ldapServer = ConfigurationManager.AppSettings["LDAPServer"];
            
 
 
@@ -32,7 +32,7 @@ namespace UnityLdap
                 if (authMode == "1")
                 {
                     // Direct bind with the user's credentials
-                    isValid = AuthenticateUser(username, password, username, domCtrlr, ldapServer);
+                    isValid = AuthenticateUser(username, password, username, domCtrlr, ldapBaseDn);
                 }
                 else if (authMode == "2")
                 {
@@ -40,7 +40,7 @@ namespace UnityLdap
                     string ldapAdminPwd = ConfigurationManager.AppSettings["ServiceAccountPassword"];
 
                     // Direct bind with the user's credentials over ssl
-                    isValid = AuthenticateUserssl(username, password, username, domCtrlr, ldapServer);
+                    isValid = AuthenticateUserssl(username, password, username, domCtrlr, ldapBaseDn);
                 }
                 else if (authMode == "3")
                 {
@@ -48,7 +48,7 @@ namespace UnityLdap
                     string serviceAccount = ConfigurationManager.AppSettings["ServiceAccountUser"];
                 string servicePassword = ConfigurationManager.AppSettings["ServiceAccountPassword"];
 
-                    isValid = AuthenticateWithServiceAccount(serviceAccount, servicePassword, username, domCtrlr, ldapServer, username, password);
+                    isValid = AuthenticateWithServiceAccount(serviceAccount, servicePassword, username, domCtrlr, ldapBaseDn, username, password);
                 }
                 else if (authMode == "4")
                 {
@@ -56,7 +56,7 @@ namespace UnityLdap
                     string serviceAccount = ConfigurationManager.AppSettings["ServiceAccountUser"];
                     string servicePassword = ConfigurationManager.AppSettings["ServiceAccountPassword"];
 
-                    isValid = AuthenticateWithServiceAccountssl(serviceAccount, servicePassword, username, domCtrlr, ldapServer, username, password);
+                    isValid = AuthenticateWithServiceAccountssl(serviceAccount, servicePassword, username, domCtrlr, ldapBaseDn, username, password);
                 }
                 else if (authMode == "5")
                 {
@@ -64,7 +64,7 @@ namespace UnityLdap
                     string serviceAccount = ConfigurationManager.AppSettings["ServiceAccountUser"];
                     string servicePassword = ConfigurationManager.AppSettings["ServiceAccountPassword"];
 
-                    isValid = AuthenticateUser(username, password, ldapbaseDn);
+                    isValid = AuthenticateUser(username, password, ldapServer);
                 }
                 else
                 {
