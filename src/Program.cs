@@ -36,9 +36,6 @@ namespace UnityLdap
                 }
                 else if (authMode == "2")
                 {
-                    string ldapAdmin = ConfigurationManager.AppSettings["ServiceAccountUser"];
-                    string ldapAdminPwd = ConfigurationManager.AppSettings["ServiceAccountPassword"];
-
                     // Direct bind with the user's credentials over ssl
                     isValid = AuthenticateUserssl(username, password, username, domCtrlr, ldapBaseDn);
                 }
@@ -61,9 +58,6 @@ namespace UnityLdap
                 else if (authMode == "5")
                 {
                     // Direct auth against the configured LDAP path
-                    string serviceAccount = ConfigurationManager.AppSettings["ServiceAccountUser"];
-                    string servicePassword = ConfigurationManager.AppSettings["ServiceAccountPassword"];
-
                     isValid = AuthenticateUser(username, password, ldapServer);
                 }
                 else
